@@ -89,7 +89,7 @@ namespace CashDrawReceive
             string[] vals = bytearray.Split(Delimiters, StringSplitOptions.RemoveEmptyEntries);
             Byte[] ByteOut = new Byte[vals.Length];
             
-            for (int i = 1; i < vals.Length; i++)
+            for (int i = 0; i < vals.Length; i++)
                 ByteOut[i] = Convert.ToByte(vals[i]);
             command = ByteOut;
             return ByteOut;

@@ -123,7 +123,7 @@ namespace CashDrawReceive
             IntPtr scm = ServicesAPI.OpenSCManagerA(null, null, ServicesAPI.ServiceControlManagerType.SC_MANAGER_CREATE_SERVICE);
             if (scm != (IntPtr)0)
             {
-                string path = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+                string path = System.Reflection.Assembly.GetEntryAssembly().Location;
 
                 if (path.Length > 0)
                 {

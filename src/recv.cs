@@ -338,11 +338,12 @@ namespace CashDrawReceive
               
         public static string getExecutablePath()
         {
-            string path = Process.GetCurrentProcess().MainModule.FileName;
-            int l = path.LastIndexOf('\\');
+            string path = System.Reflection.Assembly.GetEntryAssembly().Location;
+            int l = path.LastIndexOf(Path.DirectorySeparatorChar);
             return (path.Substring(0, l));
         }
         // date time error and message
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void WriteLog(int error, string message)
         {
             string id = "  ";
