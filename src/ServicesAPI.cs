@@ -74,27 +74,27 @@ namespace CashDrawReceive
         public delegate void ServiceMainProc(int argc, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr, SizeParamIndex = 0)] string[] argv);
         public delegate void ServiceCtrlHandlerProc(int Opcode);
 
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern int StartServiceCtrlDispatcher(SERVICE_TABLE_ENTRY[] lpServiceTable);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern IntPtr RegisterServiceCtrlHandler(string lpServiceName, ServiceCtrlHandlerProc lpHandlerProc);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool SetServiceStatus(IntPtr hServiceStatus, ref SERVICE_STATUS lpServiceStatus);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern IntPtr OpenSCManagerA(string lpMachineName, string lpDatabaseName, ServiceControlManagerType dwDesiredAccess);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, ACCESS_TYPE dwDesiredAccess);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern IntPtr CreateService(IntPtr hSCManager, string lpServiceName, string lpDisplayName, ACCESS_TYPE dwDesiredAccess, ServiceType dwServiceType, ServiceStartType dwStartType, ServiceErrorControl dwErrorControl, string lpBinaryPathName, string lpLoadOrderGroup, int lpdwTagId, string lpDependencies, string lpServiceStartName, string lpPassword);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern IntPtr StartService(IntPtr hService, int dwNumServiceArgs, string[] lpServiceArgVectors);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern IntPtr ControlService(IntPtr hService, int dwControl, ref SERVICE_STATUS lpServiceStatus);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool DeleteService(IntPtr hService);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool ChangeServiceConfig2A(IntPtr hService, InfoLevel dwInfoLevel, ref SERVICE_DESCRIPTION lpInfo);
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool CloseServiceHandle(IntPtr hSCObject);
         [DllImport("kernel32.dll")]
         public static extern int GetLastError();
