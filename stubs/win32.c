@@ -238,7 +238,7 @@ int ioctl(int fd, unsigned long request, ...)
     va_end(ap);
     long r = syscall(SYS_ioctl, fd, request, arg);
     if (r < 0 && errno == ENOTTY && isatty(fd)
-        && (request == TIOCMGET || request == TIOCMSET || request == TIOCMBIS || request == TIOCMBIC)) {
+        && (request == TIOCMGET || request == TIOCMSET)) {
         if (request == TIOCMGET) *(int *)arg = 0;
         return 0;
     }
