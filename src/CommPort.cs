@@ -115,7 +115,7 @@ namespace CashDrawReceive
                             ref int lpNumberOfBytesRead,
                             ref OVERLAPPED lpOverlapped
         );
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool WriteFile(
                             Int32 hFile,
                             byte[] lpBuffer,
@@ -209,7 +209,7 @@ namespace CashDrawReceive
                 Int32 BytesWritten = 0;
                 if (!WriteFile(hComm, WriteBytes, WriteBytes.Length, ref BytesWritten, ref ovlCommPort))
                 {
-                    UInt32 cbwriteerr = GetLastError();
+                    UInt32 cbwriteerr = (UInt32)Marshal.GetLastWin32Error();
                     recv.WriteLog(0, "Error sending string (" + cbwriteerr.ToString() + ")");
                     return (-(int)cbwriteerr);
                 }

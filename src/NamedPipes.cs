@@ -118,7 +118,7 @@ namespace namedpipes
             if (NativeMethod.ConnectNamedPipe(pipeHandle, IntPtr.Zero) || Marshal.GetLastWin32Error() == ERROR_PIPE_CONNECTED)
                 NativeMethod.ReadFile(pipeHandle, buffer, buffer.Length, out bytesRead, IntPtr.Zero);
             pipeHandle.Close();
-            return Encoding.ASCII.GetString(buffer, 0, bytesRead).TrimEnd('\0');
+            return Encoding.ASCII.GetString(buffer, 0, bytesRead);
         }
     }
 }

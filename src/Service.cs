@@ -14,6 +14,7 @@ namespace CashDrawReceive
 
         private static ServicesAPI.SERVICE_STATUS ServiceStatus;
         private static IntPtr hStatus;
+        private static ServicesAPI.ServiceCtrlHandlerProc ServiceCtrlHandler;
 
         public static void RunService()
         {
@@ -42,7 +43,7 @@ namespace CashDrawReceive
             ServiceStatus.dwServiceSpecificExitCode = 0;
             ServiceStatus.dwCheckPoint = 0;
             ServiceStatus.dwWaitHint = 0;
-            ServicesAPI.ServiceCtrlHandlerProc ServiceCtrlHandler = new ServicesAPI.ServiceCtrlHandlerProc(ServiceCtrlHandlerX);
+            ServiceCtrlHandler = new ServicesAPI.ServiceCtrlHandlerProc(ServiceCtrlHandlerX);
             hStatus = ServicesAPI.RegisterServiceCtrlHandler(serviceName, ServiceCtrlHandler);
             if (hStatus == (IntPtr)0)
                 return;
@@ -127,7 +128,7 @@ namespace CashDrawReceive
 
                 if (path.Length > 0)
                 {
-                    IntPtr service = ServicesAPI.CreateService(scm, serviceName, serviceName, ServicesAPI.ACCESS_TYPE.SERVICE_ALL_ACCESS, ServicesAPI.ServiceType.SERVICE_WIN32_OWN_PROCESS, ServicesAPI.ServiceStartType.SERVICE_AUTO_START, ServicesAPI.ServiceErrorControl.SERVICE_ERROR_NORMAL, path, null, 0, null, null, null);
+                    IntPtr service = ServicesAPI.CreateService(scm, serviceName, serviceName, ServicesAPI.ACCESS_TYPE.SERVICE_ALL_ACCESS, ServicesAPI.ServiceType.SERVICE_WIN32_OWN_PROCESS, ServicesAPI.ServiceStartType.SERVICE_AUTO_START, ServicesAPI.ServiceErrorControl.SERVICE_ERROR_NORMAL, "\"" + path + "\"", null, 0, null, null, null);
                     if (service != (IntPtr)0)
                     {
                         IntPtr result = ServicesAPI.StartService(service, 0, null);

@@ -257,7 +257,7 @@ namespace CashDrawReceive
             Socket localSock = tcpl.Server;
             
             
-            localSock.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.ReuseAddress, true);
+            socket.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.ReuseAddress, true);
            
             IPEndPoint localEP = new IPEndPoint(IPAddress.Any, Int32.Parse(port));
           
@@ -269,10 +269,11 @@ namespace CashDrawReceive
    
              byte[] buffer = new byte[18];
             WriteLog(0,"Waiting for data..");
-            socket.Receive(buffer);
+            int length = socket.Receive(buffer);
             
-            string result = System.Text.Encoding.ASCII.GetString(buffer, 0, buffer.Length);
+            string result = System.Text.Encoding.ASCII.GetString(buffer, 0, length);
             socket.Close();
+            localSock.Close();
             return result;
 
         }

@@ -370,6 +370,11 @@ intptr_t StartServiceA(intptr_t service, int argc, char **argv)
     if (!fgets(path, sizeof path, f) || !fgets(path, sizeof path, f)) path[0] = 0;
     fclose(f);
     path[strcspn(path, "\n")] = 0;
+    if (path[0] == '"') {               /* a quoted image path is taken whole, without its quotes */
+        size_t quoted = strcspn(path + 1, "\"");
+        memmove(path, path + 1, quoted);
+        path[quoted] = 0;
+    }
     if ((pid = fork()) < 0) return fail_errno();
     if (pid == 0) {
         int null = open("/dev/null", O_RDWR);
