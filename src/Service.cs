@@ -45,7 +45,7 @@ namespace CashDrawReceive
             ServiceStatus.dwWaitHint = 0;
             ServiceCtrlHandler = new ServicesAPI.ServiceCtrlHandlerProc(ServiceCtrlHandlerX);
             hStatus = ServicesAPI.RegisterServiceCtrlHandler(serviceName, ServiceCtrlHandler);
-            if (hStatus == (IntPtr)0)
+            if (hStatus == IntPtr.Zero)
                 return;
             System.Diagnostics.EventLog.WriteEntry(sSource, "RegisterServiceCtrlHandler return = " + hStatus.ToInt32().ToString(), System.Diagnostics.EventLogEntryType.Information, 231);
             ServiceStatus.dwCurrentState = 4;
@@ -101,14 +101,14 @@ namespace CashDrawReceive
 
             IntPtr scm = ServicesAPI.OpenSCManagerA(null, null, ServicesAPI.ServiceControlManagerType.SC_MANAGER_CONNECT);
 
-            if (scm != (IntPtr)0)
+            if (scm != IntPtr.Zero)
             {
                 IntPtr service = ServicesAPI.OpenService(scm, serviceName, ServicesAPI.ACCESS_TYPE.SERVICE_STOP | ServicesAPI.ACCESS_TYPE.SERVICE_QUERY_STATUS | ServicesAPI.ACCESS_TYPE.DELETE);
-                if (service != (IntPtr)0)
+                if (service != IntPtr.Zero)
                 {
                     ServicesAPI.SERVICE_STATUS svcStatus = new  ServicesAPI.SERVICE_STATUS();
-                    IntPtr result = ServicesAPI.ControlService(service, ServicesAPI.SERVICE_CONTROL_STOP, ref svcStatus);
-                    bool del = ServicesAPI.DeleteService(service);
+                    ServicesAPI.ControlService(service, ServicesAPI.SERVICE_CONTROL_STOP, ref svcStatus);
+                    ServicesAPI.DeleteService(service);
                     ServicesAPI.CloseServiceHandle(service);
                 }
                 ServicesAPI.CloseServiceHandle(scm);
@@ -122,17 +122,17 @@ namespace CashDrawReceive
             Thread.Sleep(5000);
 
             IntPtr scm = ServicesAPI.OpenSCManagerA(null, null, ServicesAPI.ServiceControlManagerType.SC_MANAGER_CREATE_SERVICE);
-            if (scm != (IntPtr)0)
+            if (scm != IntPtr.Zero)
             {
                 string path = System.Reflection.Assembly.GetEntryAssembly().Location;
 
                 if (path.Length > 0)
                 {
                     IntPtr service = ServicesAPI.CreateService(scm, serviceName, serviceName, ServicesAPI.ACCESS_TYPE.SERVICE_ALL_ACCESS, ServicesAPI.ServiceType.SERVICE_WIN32_OWN_PROCESS, ServicesAPI.ServiceStartType.SERVICE_AUTO_START, ServicesAPI.ServiceErrorControl.SERVICE_ERROR_NORMAL, "\"" + path + "\"", null, 0, null, null, null);
-                    if (service != (IntPtr)0)
+                    if (service != IntPtr.Zero)
                     {
                         IntPtr result = ServicesAPI.StartService(service, 0, null);
-                        if (result == (IntPtr)0)
+                        if (result == IntPtr.Zero)
                         {
                             int err = ServicesAPI.GetLastError();
                             System.Console.WriteLine("Error Starting Service (" + err.ToString() + ")");
