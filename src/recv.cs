@@ -167,7 +167,7 @@ namespace CashDrawReceive
                     else if (stopb == 1.5) drw.stopbits = System.IO.Ports.StopBits.OnePointFive;
                     else if (stopb == 2) drw.stopbits = System.IO.Ports.StopBits.Two;
                     ID = tr.ReadLine();
-                    Byte[] B = drw.setCommand(ID);
+                    drw.setCommand(ID);
                     drw.open();
                     drawers.Add(drw.DrawNo, drw);
                 }
@@ -228,7 +228,7 @@ namespace CashDrawReceive
                     else if (stopb == 1.5) drw.stopbits = System.IO.Ports.StopBits.OnePointFive;
                     else if (stopb == 2) drw.stopbits = System.IO.Ports.StopBits.Two;
                     ID = tr.ReadLine();
-                    Byte[] B = drw.setCommand(ID);
+                    drw.setCommand(ID);
                     if (drw.DrawNo == drawNo)
                     {
                         tr.Close();
@@ -347,8 +347,7 @@ namespace CashDrawReceive
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void WriteLog(int error, string message)
         {
-            string id = "  ";
-            id = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
+            string id = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
             string output = string.Format(id + " {0} ", error);
             output += message;
             StreamWriter w;
