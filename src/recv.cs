@@ -31,19 +31,19 @@ namespace CashDrawReceive
                 NamedPipes.SafePipeHandle pipeHandle = NamedPipes.OpenPipe(pipeName,BUFFER_SIZE);
                 Int32 drawerNo = 0;
                 WriteLog(0, "Waiting for message");
-                string test = NamedPipes.WaitReadPipe(pipeHandle);
-                if (test == "check") continue;
+                string message = NamedPipes.WaitReadPipe(pipeHandle);
+                if (message == "check") continue;
                 string cmd;
                 Draw drw;
                 try
                 {
-                    drawerNo = Convert.ToInt32(test.Substring(test.Length - 1,1));
-                    cmd = test.Substring(0,5);
+                    drawerNo = Convert.ToInt32(message.Substring(message.Length - 1,1));
+                    cmd = message.Substring(0,5);
                     drw = drawers[drawerNo];
                 }
                 catch
                 {
-                    WriteLog(-1,"error decoding message - "+test);
+                    WriteLog(-1,"error decoding message - "+message);
                     continue;
                 }
                 WriteLog(0, "Sending to Serial port " + drw.Port + "@" + drw.speed);
@@ -347,8 +347,8 @@ namespace CashDrawReceive
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void WriteLog(int error, string message)
         {
-            string id = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-            string output = string.Format(id + " {0} ", error);
+            string timestamp = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
+            string output = string.Format(timestamp + " {0} ", error);
             output += message;
             StreamWriter w;
             try
