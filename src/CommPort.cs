@@ -128,9 +128,6 @@ namespace CashDrawReceive
                             Int32 hObject
         );
 
-        [DllImport("kernel32.dll")]
-        static extern UInt32 GetLastError();
-
         int hComm = -1;
         public bool Opened = false;
 
@@ -209,9 +206,9 @@ namespace CashDrawReceive
                 Int32 BytesWritten = 0;
                 if (!WriteFile(hComm, WriteBytes, WriteBytes.Length, ref BytesWritten, ref ovlCommPort))
                 {
-                    UInt32 cbwriteerr = (UInt32)Marshal.GetLastWin32Error();
+                    int cbwriteerr = Marshal.GetLastWin32Error();
                     recv.WriteLog(0, "Error sending string (" + cbwriteerr.ToString() + ")");
-                    return (-(int)cbwriteerr);
+                    return (-cbwriteerr);
                 }
                 recv.WriteLog(0, "Bytes Written " + BytesWritten.ToString());
                 return (BytesWritten);
