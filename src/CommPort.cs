@@ -128,7 +128,7 @@ namespace CashDrawReceive
                             Int32 hObject
         );
 
-        int hComm = -1;
+        int hComm = INVALID_HANDLE_VALUE;
         public bool Opened = false;
 
         public void Open()
